@@ -1,0 +1,7 @@
+using Lorvodor.Capture;
+
+namespace Lorvodor.Capture.App;
+
+public partial class MainPage : ContentPage
+{
+}

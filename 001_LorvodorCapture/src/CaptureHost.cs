@@ -538,7 +538,7 @@ public sealed class CaptureHost : IAsyncDisposable
         // stopped recorder.
         _watchCts?.Cancel();
         StopCloud();
-        await Capture.StopAsync();
+        await Capture.StopAsync(CancellationToken.None);
         Capture.Dispose();
         // The client is disposed last, after the uploader has been cancelled; an old client from
         // ChangeServer is still disposed by its own delayed task.

@@ -114,7 +114,7 @@ public sealed class CaptureService : IHostedService, IDisposable
         {
             var previousIp = _currentIp;
             StopClient();                           // the scan needs the port to itself
-            var result = new DiscoveryResult(DiscoveryOutcome.NotFound);
+            var result = new DiscoveryResult(DiscoveryOutcome.NoReply);
             try
             {
                 // The search runs off the calling thread, and it holds the gate for its whole

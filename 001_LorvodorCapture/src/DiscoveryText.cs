@@ -12,7 +12,7 @@ public static class DiscoveryText
     public static string NotFound(DiscoveryOutcome outcome) => outcome switch
     {
         DiscoveryOutcome.NoNetwork => "Este dispositivo no está en una red Wi-Fi. Conéctalo a la misma red que la PlayStation.",
-        DiscoveryOutcome.PortInUse => "Otra app está usando el puerto de GT7 (33740). Ciérrala y vuelve a buscar.",
+        DiscoveryOutcome.PortBusy => "Otra app está usando el puerto de GT7 (33740). Ciérrala y vuelve a buscar.",
         _ => "No respondió ninguna PlayStation. ¿Está encendida, con GT7 abierto y en la misma red Wi-Fi?",
     };
 }

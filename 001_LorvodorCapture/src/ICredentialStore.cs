@@ -8,6 +8,6 @@ public interface ICredentialStore
     /// <summary>The stored device token, or null when not linked.</summary>
     string? LoadDeviceToken();
 
-    /// <summary>Store (or overwrite) the device token.</summary>
-    void SaveDeviceToken(string token);
+    /// <summary>Store (or overwrite) the device token; null forgets it.</summary>
+    void SaveDeviceToken(string? token);
 }

@@ -21,14 +21,17 @@ public sealed record SessionSummary(
     string Name,
     string TrackName,
     string CarName,
-    IReadOnlyList<LapSummary> Laps)
+    IReadOnlyList<LapSummary> Laps,
+    string? GameMode = null,
+    string? TyreCompound = null)
 {
     public LapSummary? Best => Laps.FirstOrDefault(l => l.IsBest);
 
     /// <summary>A local session and the laps on disk.</summary>
     public static SessionSummary Build(
             SessionRecord session, IEnumerable<LapRecord> laps,
-            IReadOnlySet<long> doneLapIds, bool linked, bool isLive, string trackName, string carName)
+            IReadOnlySet<long> doneLapIds, bool linked, bool isLive, string trackName, string carName,
+            string? gameMode, string? tyreCompound)
     {
         // Laps with no time, or with zero or negative time, are dropped from the list entirely.
         // With none left, best stays 0, bestId is null and the list is empty.
@@ -44,9 +47,11 @@ public sealed record SessionSummary(
             l => new LapSummary(
                 l.Id, l.LapNumber, l.LapTimeMs!.Value,
                 l.Id == bestId, l.LapTimeMs!.Value - best,
-                !linked ? LapUploadMark.Local : doneLapIds.Contains(l.Id) ? LapUploadMark.Done : LapUploadMark.Pending)).ToList();
+                !linked ? LapUploadMark.NotLinked : doneLapIds.Contains(l.Id) ? LapUploadMark.Done : LapUploadMark.Pending)).ToList();
 
-        return new SessionSummary(session.Id, isLive, session.StartedAt, session.Name, trackName, carName, summaries);
+        // The setup form's choice wins over what was stored with the session.
+        return new SessionSummary(session.Id, isLive, session.StartedAt, session.Name, trackName, carName, summaries,
+            gameMode ?? session.GameMode, tyreCompound ?? session.TyreCompound);
     }
 
     /// <summary>A session as the server holds it, always already uploaded.</summary>

@@ -143,19 +143,19 @@ public static class SessionSkillAnalysis
         var tcsPct = brakingTimed && sampled > 0 ? Math.Round(tcsTicks * 100.0 / sampled, 1) : (double?)null;
 
         return new SessionSkillReport(Version,
-            TimedLaps: timed.Count, CountedLaps: counted.Count,
+            LapsTimed: timed.Count, LapsCounted: counted.Count,
             MedianLapMs: countedMedian,
             ConsistencyMs: consistency,
             ConsistencyPct: consistency is null ? null : Math.Round((double)consistency * 100 / countedMedian!.Value, 2),
             IdealLapMs: idealLap,
-            PotentialMs: idealLap is null || consistency is null ? null : Math.Max(0, countedMedian!.Value - idealLap.Value),
+            ExecutionGapMs: idealLap is null || consistency is null ? null : Math.Max(0, countedMedian!.Value - idealLap.Value),
             offTracks,
             offTracks is { } ot ? Per10(ot) : null,
             Lockups: lockups,
-            LockupsPerLap: lockups is { } lk ? Per10(lk) : null,
+            LockupsPer10: lockups is { } lk ? Per10(lk) : null,
             Wheelspins: wheelspins,
-            WheelspinsPerLap: wheelspins is { } ws ? Per10(ws) : null,
-            TcsActiveShare: tcsPct,
+            WheelspinPer10: wheelspins is { } ws ? Per10(ws) : null,
+            TcsPct: tcsPct,
             BrakeSpreadM: counted.Count >= MinLapsForPace ? BrakeSpread(counted, corners) : null,
             Segments: skillSegments,
             Laps: timed.Select((l, j) => new SkillLapSegments(l.Input.LapId, l.Input.LapNumber, l.Counted, lapSegments[j])).ToList(),
@@ -240,7 +240,7 @@ public static class SessionSkillAnalysis
             });
             var brakes = here.Select(c => c.BrakeMetersBefore).Where(b => b is not null).Select(b => b!.Value).ToList();
             var brakeMeters = MedianOrNull(brakes);
-            var minSpeed = MedianOrNull(here.Select(c => c.MinSpeedKmh));
+            var minSpeed = MedianOrNull(here.Select(c => (double)c.MinSpeedKmh));
             var fullMeters = MedianOrNull(here.Where(c => c.FullThrottleMetersAfter is not null).Select(c => c.FullThrottleMetersAfter!.Value));
 
             (string Cause, double? MeasuredMeters) cause;
@@ -255,8 +255,8 @@ public static class SessionSkillAnalysis
             else cause = ("loss", null);
 
             advice.Add(new SkillAdvice(
-                Index: k, Label: s.Label, Corner: corners[k].Name,
-                Cause: cause.Cause, LossMs: s.TypicalLossMs!.Value, MeasuredMeters: cause.MeasuredMeters));
+                SegmentIndex: k, Corner: s.Label!, CornerName: corners[k].Name,
+                Cause: cause.Cause, LossMs: s.TypicalLossMs!.Value, Amount: cause.MeasuredMeters));
         }
         return advice;
     }

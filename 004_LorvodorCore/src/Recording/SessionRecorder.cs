@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Threading.Channels;
 using Lorvodor.Core.Analysis;
-using Lorvodor.Core.Analysis.TrackLimits;
 using Lorvodor.Core.Storage;
 using Lorvodor.Core.Telemetry;
 using Lorvodor.Core.TrackDetection;
@@ -58,7 +57,7 @@ public sealed class SessionRecorder
     private float _lapStartFuelCapacity;
     private Vector3? _lastPosition;
     private int _framesInSession;
-    private Accumulator _lapOffTrack = new();
+    private TrackLimits.Accumulator _lapOffTrack = new();
     private bool _discardCurrentLap;
 
     private int _lapTransitions;
@@ -147,7 +146,7 @@ public sealed class SessionRecorder
             _lastPosition = null;
             _framesInSession = 0;
             _currentLapBuffer = [];
-            _lapOffTrack = new Accumulator();
+            _lapOffTrack = new TrackLimits.Accumulator();
             _discardCurrentLap = false;
 
             _lapTransitions = 0;
@@ -395,7 +394,7 @@ public sealed class SessionRecorder
         _lapStartFuelLevel = fuelLevel;
         _lapStartFuelCapacity = fuelCapacity;
         _currentLapBuffer = [];
-        _lapOffTrack = new Accumulator();
+        _lapOffTrack = new TrackLimits.Accumulator();
         // A new lap starts kept by default; the session's first lap and failed packets set the
         // flag again afterwards.
         _discardCurrentLap = false;

@@ -78,7 +78,7 @@ public interface ITelemetryStore
     List<TrackBoundaryRecord> GetTrackBoundaries(int trackId);
     /// <summary>Replaces the track's sector splits.</summary>
     void SaveTrackSectorSplits(int trackId,
-        IReadOnlyList<(int Row, double P1X, double P1Z, double P2X, double P2Z)> splits);
+        IReadOnlyList<(int SplitAfterSector, double GateAx, double GateAz, double GateBx, double GateBz)> splits);
     /// <summary>
     /// These are the splits stored by SaveTrackSectorSplits, which replaces them as a set.
     /// </summary>

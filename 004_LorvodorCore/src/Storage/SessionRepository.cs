@@ -35,6 +35,86 @@ public sealed class SessionRecord
     public int? BestLapMs { get; set; }
 }
 
+public sealed class LapRecord
+{
+    public long Id { get; set; }
+    public long SessionId { get; set; }
+    /// <summary>
+    /// The session's own lap number; GameLapNumber is the game's counter it was renumbered from.
+    /// </summary>
+    public int LapNumber { get; set; }
+    public int GameLapNumber { get; set; }
+    /// <summary>
+    /// Null when the game reported no valid time for the lap.
+    /// </summary>
+    public int? LapTimeMs { get; set; }
+    public double LengthMeters { get; set; }
+    public float? FuelStartLevel { get; set; }
+    public float? FuelStartCapacity { get; set; }
+    /// <summary>
+    /// Null until the off-track counts were computed for the lap.
+    /// </summary>
+    public int? OffTrackEvents { get; set; }
+    public int? OffTrackFrames { get; set; }
+    public string? Notes { get; set; }
+    public IReadOnlyList<string> Tags { get; set; } = Array.Empty<string>();
+}
+
+/// <summary>
+/// One telemetry frame of a lap. ExtraJson holds the <see cref="FrameExtraData"/> readings as
+/// camelCase JSON, or null when the frame has none.
+/// </summary>
+public sealed class FrameRecord
+{
+    public long LapId { get; set; }
+    public long SessionId { get; set; }
+    public int PacketId { get; set; }
+    public long TimestampMs { get; set; }
+    public double DistanceMeters { get; set; }
+    public float PosX { get; set; }
+    public float PosY { get; set; }
+    public float PosZ { get; set; }
+    public float SpeedKmh { get; set; }
+    public float Rpm { get; set; }
+    public float Throttle { get; set; }
+    public float Brake { get; set; }
+    public int Gear { get; set; }
+    public float Clutch { get; set; }
+    public float TyreTempFL { get; set; }
+    public float TyreTempFR { get; set; }
+    public float TyreTempRL { get; set; }
+    public float TyreTempRR { get; set; }
+    public float? SteeringAngleDeg { get; set; }
+    public string? ExtraJson { get; set; }
+}
+
+public sealed class UserRecord
+{
+    public long Id { get; set; }
+    public string Username { get; set; } = "";
+    public string PasswordHash { get; set; } = "";
+    public string Role { get; set; } = "";
+    public DateTimeOffset CreatedAt { get; set; }
+}
+
+/// <summary>
+/// A user-captured circuit: the start-line points, the driving direction and the bounding box, in
+/// the X/Z plane.
+/// </summary>
+public sealed class CustomTrackFingerprintRecord
+{
+    public int TrackId { get; set; }
+    public float P1X { get; set; }
+    public float P1Z { get; set; }
+    public float P2X { get; set; }
+    public float P2Z { get; set; }
+    public string Direction { get; set; } = "";
+    public float MinX { get; set; }
+    public float MinZ { get; set; }
+    public float MaxX { get; set; }
+    public float MaxZ { get; set; }
+}
+
 public sealed class TrackBoundaryRecord
 {
     public int TrackId { get; set; }

@@ -514,7 +514,7 @@ VALUES ($lapId, $sessionId, $packetId, $timestampMs, $distance, $posX, $posY, $p
         return lapId;
     }
 
-    public List<SessionRecord> GetSessions(long? userId)
+    public List<SessionRecord> GetSessions(long? userId = null)
     {
         using var conn = Open();
         using var cmd = conn.CreateCommand();

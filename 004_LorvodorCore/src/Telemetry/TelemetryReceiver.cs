@@ -1,9 +1,5 @@
 namespace Lorvodor.Core.Telemetry;
 
-/// <summary>The result of a discovery attempt, so a caller can tell "the console isn't
-/// reachable" apart from "we couldn't even ask".</summary>
-public enum DiscoveryOutcome { Found, NoNetwork, PortBusy, NoReply }
-
 /// <summary>
 /// Flags combine bitwise, so test each bit with HasFlag or a mask, not with equality.
 /// </summary>

@@ -1,0 +1,95 @@
+using Lorvodor.Capture;
+using Lorvodor.Core.Recording;
+using Lorvodor.Core.Storage;
+using Lorvodor.Core.Telemetry;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Lorvodor.Tests;
+
+[Collection(Gt7Ports.Name)]
+public sealed class ConsoleConnectionTests
+{
+    // Job 7: the simulator on 127.0.0.1 streams to CaptureService, whose status says so.
+    [Fact]
+    public async Task CaptureServiceConnectsToTheConsoleAtTheSavedIp()
+    {
+        using var folder = new TempFolder();
+        var db = new TelemetryDatabase(folder.Db);
+        db.SetSetting("playstation_ip", "127.0.0.1");
+        using var stop = new CancellationTokenSource();
+        var simulation = new Gt7Simulator(new Gt7SimulatorOptions()).RunAsync(stop.Token);
+        var service = new CaptureService(db, new SessionRecorder(db), NullLogger<CaptureService>.Instance);
+        try
+        {
+            await service.StartAsync(CancellationToken.None);
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            while (service.GetStatus() is not { Connected: true, PacketsPerSecond: > 0 } && DateTime.UtcNow < deadline)
+                await Task.Delay(100);
+
+            var status = service.GetStatus();
+            Assert.Equal("127.0.0.1", status.PlayStationIp);
+            Assert.True(status.Connected);
+            Assert.InRange(status.PacketsPerSecond, 20, 100);
+            Assert.True(status.TotalPackets > 0);
+            Assert.Equal(0, status.DecryptFailures);
+            Assert.Equal(3412, status.LastPacket!.CarCode);
+        }
+        finally
+        {
+            await service.StopAsync(CancellationToken.None);
+            service.Dispose();
+            stop.Cancel();
+            await simulation;
+        }
+    }
+}
+
+public sealed class RecordingTests
+{
+    // Job 9: packets through CaptureService into the recorder and the database.
+    [Fact]
+    public async Task RecordingDropsTheRollingStartAndUntimedLapsAndNumbersTheRest()
+    {
+        using var folder = new TempFolder();
+        await using var host = folder.Host();
+        host.StartRecording(new SessionSetup("Tsukuba", "Time Trial", "RM"));
+        // Lap 1 is the rolling start, lap 3 has no valid time.
+        foreach (var packet in Wire.Laps([95000, 90000, null, 88000]))
+            host.Capture.OnPacketReceived(packet);
+        host.StopRecording();
+        await host.Recorder.FlushAsync();
+
+        var db = new TelemetryDatabase(folder.Db);
+        var session = Assert.Single(db.GetSessions());
+        Assert.Equal(("Tsukuba", "Time Trial", "RM", 3412), (session.Name, session.GameMode, session.TyreCompound, session.CarCode));
+        Assert.NotNull(session.EndedAt);
+        var laps = db.GetLaps(session.Id);
+        Assert.Equal([(2, 2, 90000), (4, 4, 88000)], laps.Select(l => (l.LapNumber, l.GameLapNumber, l.LapTimeMs!.Value)));
+        Assert.Equal(20, db.GetFrames(laps[0].Id).Count);
+        Assert.Equal(new SessionSetup(null, "Time Trial", "RM"), host.LastSetup);
+    }
+
+    // Job 10: the summary of the last local session.
+    [Fact]
+    public async Task SummaryMarksTheBestLapAndTheDeltas()
+    {
+        using var folder = new TempFolder();
+        await using var host = folder.Host();
+        Assert.Null(host.GetSessionSummary());
+        host.StartRecording(new SessionSetup("Tarde", "Sport", "SS"));
+        foreach (var packet in Wire.Laps([95000, 91000, 89500, 90500]))
+            host.Capture.OnPacketReceived(packet);
+        await host.Recorder.FlushAsync();
+        Assert.True(host.GetSessionSummary()!.IsLive);
+        host.StopRecording();
+        await host.Recorder.FlushAsync();
+
+        var summary = host.GetSessionSummary()!;
+        Assert.False(summary.IsLive);
+        Assert.Equal(("Tarde", "Toyota GR86 RZ '21", "Sport", "SS"), (summary.Name, summary.CarName, summary.GameMode, summary.TyreCompound));
+        Assert.Equal([(4, 1000, false), (3, 0, true), (2, 1500, false)],
+            summary.Laps.Select(l => (l.LapNumber, l.DeltaToBestMs, l.IsBest)));
+        Assert.Equal(89500, summary.Best!.LapTimeMs);
+        Assert.All(summary.Laps, l => Assert.Equal(LapUploadMark.NotLinked, l.Upload));
+    }
+}

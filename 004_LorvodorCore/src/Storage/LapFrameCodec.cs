@@ -585,7 +585,8 @@ public static class LapFrameCodec
 
     private static object? ReadValue(BinaryReader r, ColumnType type) => type switch
     {
-        ColumnType.Float32 => r.ReadSingle(),
+        // Each value is boxed as its own column type, so the setters' (int)/(long) casts unbox it.
+        ColumnType.Float32 => (object)r.ReadSingle(),
         ColumnType.Float64 => r.ReadDouble(),
         ColumnType.Int32 => r.ReadInt32(),
         ColumnType.Int64 => r.ReadInt64(),

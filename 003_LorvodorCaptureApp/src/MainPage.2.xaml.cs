@@ -8,6 +8,11 @@ public partial class MainPage : ContentPage
 {
     private sealed partial class LapRowTemplate
     {
+        /// <summary>The page whose lap list the rows are for.</summary>
+        private readonly VisualElement root;
+
+        public LapRowTemplate(VisualElement root) => this.root = root;
+
         internal object LoadDataTemplate()
         {
             var border = new Border();

@@ -31,6 +31,7 @@ public partial class MainPage : ContentPage
         _nav = nav;
 
         BindingContext = this;
+        BindableLayout.SetItemTemplate(LapList, new DataTemplate(new LapRowTemplate(this).LoadDataTemplate));
         RecordStack.Margin = new Thickness(0, Format.Size("AxSpace6"), 0, 0);
         LapsHeader.Margin = new Thickness(0, Format.Size("AxSpace2"), 0, 0);
         RecordLabel.Margin = new Thickness(0, Format.Size("AxSpace3"), 0, 0);
@@ -88,9 +89,9 @@ public partial class MainPage : ContentPage
             : _host.Uploader?.Status is { } up
                 ? up.State switch
                 {
-                    UploadState.Connected => ($"Subiendo {up.PendingLaps}", "AxColorAccent"),
+                    UploadState.Uploading => ($"Subiendo {up.PendingLaps}", "AxColorAccent"),
                     UploadState.Offline => ($"Sin conexión · {up.PendingLaps}", "AxColorWarn"),
-                    UploadState.Rejected => ("Desvinculada", "AxColorBad"),
+                    UploadState.Unlinked => ("Desvinculada", "AxColorBad"),
                     _ => ("Nube al día", "AxColorGood"),
                 }
                 : ("Nube al día", "AxColorGood");
@@ -169,7 +170,7 @@ public partial class MainPage : ContentPage
     {
         var (icon, iconColor, hint) = lap.Upload switch
         {
-            LapUploadMark.Uploaded => (IconKind.Check, "AxColorGood", "Ya está en la web"),
+            LapUploadMark.Done => (IconKind.Check, "AxColorGood", "Ya está en la web"),
             LapUploadMark.Pending => (IconKind.Upload, "AxColorAccent", "Esperando para subir"),
             _ => (IconKind.None, "AxColorText3", "Vincula la app para subirla"),
         };
@@ -349,7 +350,7 @@ public partial class MainPage : ContentPage
 
         ModeHint.Text = mode is null
             ? "Si no lo marcas, la app lo adivina por los autos en la parrilla: solo el tuyo es Time Trial; con rivales, Carrera."
-            : Lorvodor.Core.Recording.GameModes.All.First(m => m.Name == mode).Hint;
+            : Lorvodor.Core.Recording.GameModes.All.First(m => m.Name == mode).Description;
     }
 
     private void OnSetupConfirmed(object? sender, EventArgs e)

@@ -1,4 +1,6 @@
+#if WINDOWS
 using Lorvodor.Capture.App.WinUI;
+#endif
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.LifecycleEvents;
@@ -71,6 +73,7 @@ public static class MauiProgram
 {
     public static MauiApp CreateMauiApp()
     {
+        CrashLog.Install();
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<App>();
 
@@ -92,6 +95,7 @@ public static class MauiProgram
 
         builder.Services.AddSingleton<MainPage>();
 
+#if WINDOWS
         // Cursors must be installed before any window is built; see WindowsDesktop.
         WindowsDesktop.UseHandCursorOnClickables();
 
@@ -115,6 +119,7 @@ public static class MauiProgram
                     () => services.GetRequiredService<AppNavigator>().ShowSessionForm());
             }));
         });
+#endif
 
         return builder.Build();
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Lorvodor.Capture.Telemetry;
 using Lorvodor.Core.Telemetry;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
@@ -50,7 +49,7 @@ public partial class SettingsPage : ContentPage
         // Setting this can fire OnStartupToggled; see the guard there.
         StartupSwitch.IsToggled = desktop?.StartsWithSystem == true;
 
-        ServerHeader.IsVisible = ServerGroup.IsVisible = false;
+        ServerHeader.IsVisible = ServerGroup.IsVisible = AppSettings.CanChangeServer;
         ServerEntry.Text = AppSettings.ServerUrl.ToString();
 
         VersionLabel.Text = $"{AppInfo.Current.Name} {AppInfo.Current.VersionString}";

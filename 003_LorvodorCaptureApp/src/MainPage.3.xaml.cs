@@ -1,7 +1,0 @@
-using Lorvodor.Capture;
-
-namespace Lorvodor.Capture.App;
-
-public partial class MainPage : ContentPage
-{
-}

@@ -171,6 +171,9 @@ public static class PlayStationDiscovery
         if (preferred is not null && seen.Add(ToUInt32(preferred)))
             ordered.Add(preferred!);
 
+        // Every address of this machine is left out, not only the one whose subnet is swept.
+        var own = locals.Where(l => l.Address.AddressFamily == AddressFamily.InterNetwork)
+            .Select(l => ToUInt32(l.Address)).ToHashSet();
         foreach (var (address, mask) in locals)
         {
             if (address.AddressFamily != AddressFamily.InterNetwork ||
@@ -191,7 +194,7 @@ public static class PlayStationDiscovery
             for (uint host = 1; host < hostMask; host++)
             {
                 uint candidate = network | host;
-                if (candidate == ip) continue;
+                if (own.Contains(candidate)) continue;
                 if (seen.Add(candidate)) ordered.Add(FromUInt32(candidate));
             }
         }

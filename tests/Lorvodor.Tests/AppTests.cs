@@ -126,6 +126,11 @@ public sealed class SetupPageTests
         Assert.True(host.IsLinked);
         Assert.False(((VisualElement)page.FindByName("LinkStep")).IsVisible);
         Assert.Equal("Saltar", ((Button)page.FindByName("SkipButton")).Text);
+
+        // A typed IP is checked before anything is sent to it.
+        ((Entry)page.FindByName("IpEntry")).Text = "192.168.1.300";
+        ((VisualElement)page.FindByName("ManualIp")).GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Conectar").SendClicked();
+        Assert.Equal("Esa IP no es válida.", Named(page, "PsDetail").Text);
     }
 
     private static Label Named(Page page, string name) => (Label)page.FindByName(name);

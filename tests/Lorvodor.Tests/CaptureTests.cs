@@ -93,3 +93,63 @@ public sealed class RecordingTests
         Assert.All(summary.Laps, l => Assert.Equal(LapUploadMark.NotLinked, l.Upload));
     }
 }
+
+[Collection(Gt7Ports.Name)]
+public sealed class ConsolePortTests
+{
+    [Fact]
+    public async Task ABusyPortIsRetriedAndATypedIpIsKept()
+    {
+        using var folder = new TempFolder();
+        var db = new TelemetryDatabase(folder.Db);
+        db.SetSetting("playstation_ip", "127.0.0.1");
+        using var stop = new CancellationTokenSource();
+        var simulation = new Gt7Simulator(new Gt7SimulatorOptions()).RunAsync(stop.Token);
+        var service = new CaptureService(db, new SessionRecorder(db), NullLogger<CaptureService>.Instance);
+        try
+        {
+            using (new System.Net.Sockets.UdpClient(33740))
+            {
+                await service.StartAsync(CancellationToken.None);
+                await Task.Delay(1500);
+                Assert.Equal(0, service.GetStatus().TotalPackets);
+            }
+            // Once the other program lets go, the next retry (every 5 s) binds and the data comes.
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!service.GetStatus().Connected && DateTime.UtcNow < deadline)
+                await Task.Delay(100);
+            Assert.True(service.GetStatus().Connected);
+
+            Assert.Equal("127.0.0.1", await service.ReconnectAsync("127.0.0.1"));
+            Assert.Equal("127.0.0.1", db.GetSetting("playstation_ip"));
+        }
+        finally
+        {
+            await service.StopAsync(CancellationToken.None);
+            service.Dispose();
+            stop.Cancel();
+            await simulation;
+        }
+    }
+
+}
+
+public sealed class DataFolderTests
+{
+    // Job 1's folder move: the app's data folder under its old name is adopted once.
+    [Fact]
+    public void TheDataFolderMovesFromItsOldNameOnlyWhenTheNewOneIsMissing()
+    {
+        using var folder = new TempFolder();
+        string Dir(string name) => Path.Combine(folder.Path, name);
+        Directory.CreateDirectory(Dir("ValsaRix"));
+        File.WriteAllText(Path.Combine(Dir("ValsaRix"), "capture.db"), "x");
+        Assert.Equal(Dir("Lorvodor"), DataFolderMigration.Adopt(Dir("ValsaRix"), Dir("Lorvodor")));
+        Assert.True(File.Exists(Path.Combine(Dir("Lorvodor"), "capture.db")));
+        Assert.False(Directory.Exists(Dir("ValsaRix")));
+
+        Directory.CreateDirectory(Dir("ValsaRix"));
+        Assert.Equal(Dir("Lorvodor"), DataFolderMigration.Adopt(Dir("ValsaRix"), Dir("Lorvodor")));
+        Assert.True(Directory.Exists(Dir("ValsaRix")));   // never merged into an existing folder
+    }
+}

@@ -123,6 +123,52 @@ public sealed class CloudTests
         Assert.Equal(2, cloud.Count("PUT /api/ingest/sessions/*/laps/1"));
     }
 
+    [Fact]
+    public async Task ARefusedLapIsNotRetriedAndHoldsNothingUp()
+    {
+        await using var cloud = await StandIn.StartAsync();
+        using var folder = new TempFolder();
+        await using var host = folder.Host(cloud.Url);
+        Record(host, "Rechazo", 95000, 91000, 90000);
+        await host.Recorder.FlushAsync();
+        cloud.FailOnce = r => r.Method == "PUT";
+        cloud.FailWith = 422;
+
+        await LinkAsync(host, cloud);
+        await WaitUntil(() => cloud.Count("POST /api/ingest/sessions/*/close") == 1);
+        await host.Uploader!.RunPassAsync();
+
+        Assert.Equal(1, cloud.Count("PUT /api/ingest/sessions/*/laps/1"));
+        Assert.Equal(1, cloud.Count("PUT /api/ingest/sessions/*/laps/2"));
+        Assert.All(host.GetSessionSummary()!.Laps, l => Assert.Equal(LapUploadMark.Done, l.Upload));
+    }
+
+    [Fact]
+    public async Task UploadedSessionsArePurgedAfterAWeekButTheNewestStays()
+    {
+        await using var cloud = await StandIn.StartAsync();
+        using var folder = new TempFolder();
+        var db = new TelemetryDatabase(folder.Db);
+        var uploads = new UploadStateStore(folder.Db);
+        var old = db.CreateSession("Vieja", 3412, DateTimeOffset.Now.AddDays(-10), 1);
+        var newest = db.CreateSession("Nueva", 3412, DateTimeOffset.Now.AddDays(-9), 1);
+        var recent = db.CreateSession("Reciente", 3412, DateTimeOffset.Now.AddDays(-11), 1);
+        uploads.SaveSession(old, 500);
+        uploads.SaveSession(newest, 501);
+        uploads.SaveSession(recent, 502);
+        uploads.MarkSessionClosed(old, DateTimeOffset.UtcNow.AddDays(-8));
+        uploads.MarkSessionClosed(newest, DateTimeOffset.UtcNow.AddDays(-8));
+        uploads.MarkSessionClosed(recent, DateTimeOffset.UtcNow.AddDays(-6));
+
+        var uploader = new CloudUploader(db, uploads, await cloud.LinkedClientAsync(),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+        await uploader.RunPassAsync();
+
+        Assert.Equal(["Nueva", "Reciente"], db.GetSessions().Select(s => s.Name).Order());
+        Assert.Null(uploads.GetSession(old));
+        Assert.Equal(UploadState.UpToDate, uploader.Status.State);
+    }
+
     // Job 13: the cloud's tracks reach the detector and the names, also on an offline start.
     [Fact]
     public async Task CloudTracksNameTheDetectedTrackAndANewerCloudSessionWinsTheSummary()

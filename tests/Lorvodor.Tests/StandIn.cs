@@ -16,8 +16,9 @@ public sealed class StandIn : IAsyncDisposable
     public Uri Url { get; }
     public List<string> Requests { get; } = [];
 
-    /// <summary>When set, the first request it accepts is answered 503 instead of served.</summary>
+    /// <summary>When set, the first request it accepts is answered with <see cref="FailWith"/> instead of served.</summary>
     public Func<HttpRequest, bool>? FailOnce { get; set; }
+    public int FailWith { get; set; } = StatusCodes.Status503ServiceUnavailable;
 
     private StandIn(WebApplication app, Uri url)
     {
@@ -36,7 +37,7 @@ public sealed class StandIn : IAsyncDisposable
             if (standIn.FailOnce is { } fail && fail(context.Request))
             {
                 standIn.FailOnce = null;
-                context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                context.Response.StatusCode = standIn.FailWith;
                 return;
             }
             await next(context);

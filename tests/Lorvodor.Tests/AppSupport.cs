@@ -39,6 +39,13 @@ public sealed class TestDispatcher : IDispatcher, IDispatcherProvider
         return timer;
     }
 
+    /// <summary>Drops what an earlier test left: its queued work and its pages' timers.</summary>
+    public void Reset()
+    {
+        lock (_queue) _queue.Clear();
+        lock (_timers) _timers.Clear();
+    }
+
     /// <summary>Runs what was dispatched, then one tick of every running timer.</summary>
     public void Pump(bool ticks = true)
     {
@@ -84,7 +91,7 @@ public sealed class TestApp
 
     public TestApp(CaptureHost host)
     {
-        _ = TestDispatcher.Instance;
+        TestDispatcher.Instance.Reset();
         Services = new ServiceCollection()
             .AddSingleton(host)
             .AddSingleton<AppNavigator>()

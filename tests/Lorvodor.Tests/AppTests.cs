@@ -99,9 +99,11 @@ public sealed class AppPageTests
         Assert.Equal($"{live.SpeedKmh:0} km/h", Named<Label>(page, "SpeedLabel").Text);
         Assert.Equal($"{live.FuelLevel:0.0} L", Named<Label>(page, "FuelLabel").Text);
         Assert.Equal($"VUELTA {live.Lap}", Named<Label>(page, "LapLabel").Text);
+        page.SendDisappearing();
     }
 }
 
+[Collection(Gt7Ports.Name)]
 public sealed class SetupPageTests
 {
     // Job 2: the link step shows the code and its QR, and moves on to the PlayStation once approved.
@@ -113,24 +115,31 @@ public sealed class SetupPageTests
         await using var host = folder.Host(cloud.Url);
         var app = new TestApp(host);
         var page = TestApp.Show(new SetupPage(host, app.Navigator, linkOnly: false));
+        try
+        {
+            var code = Named(page, "CodeLabel");
+            var openWeb = (Button)page.FindByName("OpenWebButton");
+            await TestApp.Until(() => openWeb.IsVisible);
+            Assert.Matches("^[A-Z0-9]{4}-[A-Z0-9]{4}$", code.Text);
+            Assert.NotNull(((Image)page.FindByName("QrImage")).Source);
+            Assert.False(((VisualElement)page.FindByName("PsStep")).IsVisible);
 
-        var code = Named(page, "CodeLabel");
-        var openWeb = (Button)page.FindByName("OpenWebButton");
-        await TestApp.Until(() => openWeb.IsVisible);
-        Assert.Matches("^[A-Z0-9]{4}-[A-Z0-9]{4}$", code.Text);
-        Assert.NotNull(((Image)page.FindByName("QrImage")).Source);
-        Assert.False(((VisualElement)page.FindByName("PsStep")).IsVisible);
+            await cloud.ApproveAsync(code.Text.Replace("-", ""));
+            await TestApp.Until(() => ((VisualElement)page.FindByName("PsStep")).IsVisible, seconds: 10);
+            Assert.True(host.IsLinked);
+            Assert.False(((VisualElement)page.FindByName("LinkStep")).IsVisible);
+            Assert.Equal("Saltar", ((Button)page.FindByName("SkipButton")).Text);
 
-        await cloud.ApproveAsync(code.Text.Replace("-", ""));
-        await TestApp.Until(() => ((VisualElement)page.FindByName("PsStep")).IsVisible, seconds: 10);
-        Assert.True(host.IsLinked);
-        Assert.False(((VisualElement)page.FindByName("LinkStep")).IsVisible);
-        Assert.Equal("Saltar", ((Button)page.FindByName("SkipButton")).Text);
-
-        // A typed IP is checked before anything is sent to it.
-        ((Entry)page.FindByName("IpEntry")).Text = "192.168.1.300";
-        ((VisualElement)page.FindByName("ManualIp")).GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Conectar").SendClicked();
-        Assert.Equal("Esa IP no es válida.", Named(page, "PsDetail").Text);
+            // A typed IP is checked before anything is sent to it.
+            ((Entry)page.FindByName("IpEntry")).Text = "192.168.1.300";
+            ((VisualElement)page.FindByName("ManualIp")).GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Conectar").SendClicked();
+            Assert.Equal("Esa IP no es válida.", Named(page, "PsDetail").Text);
+        }
+        finally
+        {
+            // Stops the PlayStation step's polling, which would start a network search.
+            page.SendDisappearing();
+        }
     }
 
     private static Label Named(Page page, string name) => (Label)page.FindByName(name);

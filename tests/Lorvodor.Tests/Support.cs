@@ -6,7 +6,10 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Lorvodor.Tests;
 
-/// <summary>Tests that bind the GT7 ports (33739/33740) run one at a time.</summary>
+/// <summary>
+/// Tests that bind the GT7 ports (33739/33740), and the page tests, which share one test
+/// dispatcher, run one at a time.
+/// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class Gt7Ports
 {

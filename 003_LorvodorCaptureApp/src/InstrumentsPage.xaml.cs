@@ -32,7 +32,7 @@ public partial class InstrumentsPage : ContentPage
         _host = host;
         _nav = nav;
         _screen = immersiveScreen;
-        _framePadding = Frame.Padding;
+        _framePadding = Body.Padding;
         FullScreenButton.IsVisible = immersiveScreen is not null;
 
         CarView.Drawable = _car;
@@ -164,9 +164,9 @@ public partial class InstrumentsPage : ContentPage
         _screen.Enter(Leave);
         // Clear of rounded screen corners and of edges the content comes close to.
         var corner = _screen.ScreenCornerRadius;
-        var edges = _screen.EdgeDistances(Frame);
+        var edges = _screen.EdgeDistances(Body);
         double Inset(double distance) => Math.Max(0, corner - distance);
-        Frame.Padding = new Thickness(
+        Body.Padding = new Thickness(
             _framePadding.Left + Inset(edges.Left), _framePadding.Top + Inset(edges.Top),
             _framePadding.Right + Inset(edges.Right), _framePadding.Bottom + Inset(edges.Bottom));
     }
@@ -175,7 +175,7 @@ public partial class InstrumentsPage : ContentPage
     {
         _immersive = false;
         FullScreenButton.Text = "Pantalla completa";
-        Frame.Padding = _framePadding;
+        Body.Padding = _framePadding;
         _screen?.Exit();
     }
 

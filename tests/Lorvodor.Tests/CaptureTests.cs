@@ -9,9 +9,8 @@ namespace Lorvodor.Tests;
 [Collection(Gt7Ports.Name)]
 public sealed class ConsoleConnectionTests
 {
-    // Job 7: the simulator on 127.0.0.1 streams to CaptureService, whose status says so.
-    [Fact]
-    public async Task CaptureServiceConnectsToTheConsoleAtTheSavedIp()
+    /// <summary>A CaptureService on its own database, its console the simulator on 127.0.0.1; all stopped afterwards.</summary>
+    private static async Task OnSimulator(Func<CaptureService, TelemetryDatabase, Task> test)
     {
         using var folder = new TempFolder();
         var db = new TelemetryDatabase(folder.Db);
@@ -21,18 +20,7 @@ public sealed class ConsoleConnectionTests
         var service = new CaptureService(db, new SessionRecorder(db), NullLogger<CaptureService>.Instance);
         try
         {
-            await service.StartAsync(CancellationToken.None);
-            var deadline = DateTime.UtcNow.AddSeconds(15);
-            while (service.GetStatus() is not { Connected: true, PacketsPerSecond: > 0 } && DateTime.UtcNow < deadline)
-                await Task.Delay(100);
-
-            var status = service.GetStatus();
-            Assert.Equal("127.0.0.1", status.PlayStationIp);
-            Assert.True(status.Connected);
-            Assert.InRange(status.PacketsPerSecond, 20, 100);
-            Assert.True(status.TotalPackets > 0);
-            Assert.Equal(0, status.DecryptFailures);
-            Assert.Equal(3412, status.LastPacket!.CarCode);
+            await test(service, db);
         }
         finally
         {
@@ -42,6 +30,46 @@ public sealed class ConsoleConnectionTests
             await simulation;
         }
     }
+
+    private static async Task Until(Func<bool> condition, int seconds)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition() && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+    }
+
+    // Job 7: the simulator on 127.0.0.1 streams to CaptureService, whose status says so.
+    [Fact]
+    public Task CaptureServiceConnectsToTheConsoleAtTheSavedIp() => OnSimulator(async (service, _) =>
+    {
+        await service.StartAsync(CancellationToken.None);
+        await Until(() => service.GetStatus() is { Connected: true, PacketsPerSecond: > 0 }, 15);
+
+        var status = service.GetStatus();
+        Assert.Equal("127.0.0.1", status.PlayStationIp);
+        Assert.True(status.Connected);
+        Assert.InRange(status.PacketsPerSecond, 20, 100);
+        Assert.True(status.TotalPackets > 0);
+        Assert.Equal(0, status.DecryptFailures);
+        Assert.Equal(3412, status.LastPacket!.CarCode);
+    });
+
+    [Fact]
+    public Task ABusyPortIsRetriedAndATypedIpIsKept() => OnSimulator(async (service, db) =>
+    {
+        using (new System.Net.Sockets.UdpClient(33740))
+        {
+            await service.StartAsync(CancellationToken.None);
+            await Task.Delay(1500);
+            Assert.Equal(0, service.GetStatus().TotalPackets);
+        }
+        // Once the other program lets go, the next retry (every 5 s) binds and the data comes.
+        await Until(() => service.GetStatus().Connected, 10);
+        Assert.True(service.GetStatus().Connected);
+
+        Assert.Equal("127.0.0.1", await service.ReconnectAsync("127.0.0.1"));
+        Assert.Equal("127.0.0.1", db.GetSetting("playstation_ip"));
+    });
 }
 
 public sealed class RecordingTests
@@ -92,46 +120,6 @@ public sealed class RecordingTests
         Assert.Equal(89500, summary.Best!.LapTimeMs);
         Assert.All(summary.Laps, l => Assert.Equal(LapUploadMark.NotLinked, l.Upload));
     }
-}
-
-[Collection(Gt7Ports.Name)]
-public sealed class ConsolePortTests
-{
-    [Fact]
-    public async Task ABusyPortIsRetriedAndATypedIpIsKept()
-    {
-        using var folder = new TempFolder();
-        var db = new TelemetryDatabase(folder.Db);
-        db.SetSetting("playstation_ip", "127.0.0.1");
-        using var stop = new CancellationTokenSource();
-        var simulation = new Gt7Simulator(new Gt7SimulatorOptions()).RunAsync(stop.Token);
-        var service = new CaptureService(db, new SessionRecorder(db), NullLogger<CaptureService>.Instance);
-        try
-        {
-            using (new System.Net.Sockets.UdpClient(33740))
-            {
-                await service.StartAsync(CancellationToken.None);
-                await Task.Delay(1500);
-                Assert.Equal(0, service.GetStatus().TotalPackets);
-            }
-            // Once the other program lets go, the next retry (every 5 s) binds and the data comes.
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!service.GetStatus().Connected && DateTime.UtcNow < deadline)
-                await Task.Delay(100);
-            Assert.True(service.GetStatus().Connected);
-
-            Assert.Equal("127.0.0.1", await service.ReconnectAsync("127.0.0.1"));
-            Assert.Equal("127.0.0.1", db.GetSetting("playstation_ip"));
-        }
-        finally
-        {
-            await service.StopAsync(CancellationToken.None);
-            service.Dispose();
-            stop.Cancel();
-            await simulation;
-        }
-    }
-
 }
 
 public sealed class DataFolderTests

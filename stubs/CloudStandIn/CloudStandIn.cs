@@ -210,12 +210,12 @@ public static class CloudStandIn
                     _trackNames.Select(n => new CaptureTrackNameDto(n.Key, n.Value)).ToList());
         }
 
-        public object LastSession()
+        public CaptureLastSessionResponse LastSession()
         {
             lock (_lock)
             {
                 var last = _sessions.OrderByDescending(s => s.Request.StartedAt).FirstOrDefault();
-                if (last is null) return new { Session = (CaptureLastSessionDto?)null };
+                if (last is null) return new CaptureLastSessionResponse(null!);
                 var req = last.Request;
                 var car = _cars.GetName(req.CarCode) is { } model
                     ? _cars.GetMakerName(req.CarCode) is { } maker ? $"{maker} {model}" : model

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Lorvodor.Core.Telemetry;
@@ -92,5 +93,51 @@ public sealed class SimulatorTests
         Assert.True(packets[^1].FuelLevel < packets[0].FuelLevel);
         Assert.InRange(packets[^1].LastLapTimeMs!.Value, 30000, 70000);
         Assert.Equal(1, simulator.LapsCompleted);
+    }
+
+    // A listener that goes quiet past the timeout and comes back finds the lap clock where it left it.
+    [Fact]
+    public async Task LapClockCarriesOnAfterTheHeartbeatTimesOut()
+    {
+        const int heartbeatPort = 47749;
+        using var stop = new CancellationTokenSource();
+        var simulator = new Gt7Simulator(new Gt7SimulatorOptions
+        {
+            HeartbeatPort = heartbeatPort, TimeScale = 25, HeartbeatTimeout = TimeSpan.FromMilliseconds(200),
+        });
+        var simulation = simulator.RunAsync(stop.Token);
+        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var console = new IPEndPoint(IPAddress.Loopback, heartbeatPort);
+        var decryptor = new TelemetryDecryptor();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        async Task<List<TelemetryPacket>> ReceiveUntilLap(int lap)
+        {
+            var packets = new List<TelemetryPacket>();
+            var heartbeat = Stopwatch.StartNew();
+            await listener.SendAsync(new byte[] { (byte)'A' }, 1, console);
+            while (packets.Count == 0 || packets[^1].CurrentLap < lap)
+            {
+                if (heartbeat.ElapsedMilliseconds > 50)
+                {
+                    await listener.SendAsync(new byte[] { (byte)'A' }, 1, console);
+                    heartbeat.Restart();
+                }
+                var received = await listener.ReceiveAsync(timeout.Token);
+                Assert.True(decryptor.TryDecrypt(received.Buffer, out var plain));
+                packets.Add(new TelemetryPacket(plain));
+            }
+            return packets;
+        }
+
+        await ReceiveUntilLap(2);
+        await Task.Delay(600);
+        while (listener.Available > 0) listener.Receive(ref console);
+        var afterGap = await ReceiveUntilLap(3);
+        stop.Cancel();
+        await simulation;
+
+        Assert.All(afterGap.Where(p => p.CurrentLap == 2), p => Assert.True(p.CurrentLapTimeMsRaw >= 0, $"lap time {p.CurrentLapTimeMsRaw}"));
+        Assert.InRange(afterGap[^1].LastLapTimeMs ?? 0, 60000, 62000);
     }
 }

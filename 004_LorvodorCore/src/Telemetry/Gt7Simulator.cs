@@ -75,7 +75,8 @@ public sealed class Gt7Simulator(Gt7SimulatorOptions options)
 					await Task.Delay(50, ct);
 					clock.Restart();
 					// Resetting tick along with the clock keeps due - tick small once a listener
-					// returns.
+					// returns. The lap start moves with it, so the lap clock carries on.
+					lapStartTick -= tick;
 					tick = 0;
 					continue;
 				}

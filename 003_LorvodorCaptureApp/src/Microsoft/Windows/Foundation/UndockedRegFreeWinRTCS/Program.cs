@@ -2,7 +2,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
     internal static class NativeMethods
     {
-        [System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", EntryPoint = "WindowsAppRuntime_EnsureIsLoaded", CharSet = System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
+        [global::System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", EntryPoint = "WindowsAppRuntime_EnsureIsLoaded", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
         internal static extern int WindowsAppRuntime_EnsureIsLoaded();
     }
 }

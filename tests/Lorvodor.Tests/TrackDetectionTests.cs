@@ -66,4 +66,19 @@ public sealed class TrackDetectionTests
         Assert.Throws<FormatException>(() => KnownTrackBoundaryLoader.Parse(new StringReader("TRACK,P1X,P1Y,P2X,P2Y,DIRECTION,MINX,MINY,MAXX,MAXY\nx,1,1,1,1,PX,1,1,1,1")));
         Assert.Contains(KnownTrackBoundaryLoader.LoadEmbedded(), t => t.TrackId == 63);
     }
+
+    // Every shipped start line can be crossed in the direction it is stored with.
+    [Fact]
+    public void EveryEmbeddedTrackIsFoundCrossingItsOwnLine()
+    {
+        var tracks = KnownTrackBoundaryLoader.LoadEmbedded();
+        var detector = new TrackDetector(tracks);
+        Assert.All(tracks, t =>
+        {
+            var (dx, dz) = t.Direction switch { "PX" => (1f, 0f), "NX" => (-1f, 0f), "PY" => (0f, 1f), _ => (0f, -1f) };
+            var (x, z) = ((t.P1X + t.P2X) / 2, (t.P1Z + t.P2Z) / 2);
+            var matches = detector.FindMatches(new Vector3(x - dx, 0, z - dz), new Vector3(x + dx, 0, z + dz), (t.MinX, t.MinZ, t.MaxX, t.MaxZ));
+            Assert.Contains(t.TrackId, matches.Select(m => m.TrackId));
+        });
+    }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Lorvodor.Core.Telemetry;
@@ -113,26 +112,31 @@ public sealed class SimulatorTests
 
         async Task<List<TelemetryPacket>> ReceiveUntilLap(int lap)
         {
-            var packets = new List<TelemetryPacket>();
-            var heartbeat = Stopwatch.StartNew();
-            await listener.SendAsync(new byte[] { (byte)'A' }, 1, console);
-            while (packets.Count == 0 || packets[^1].CurrentLap < lap)
+            using var quiet = new CancellationTokenSource();
+            var heartbeats = Task.Run(async () =>
             {
-                if (heartbeat.ElapsedMilliseconds > 50)
+                while (!quiet.IsCancellationRequested)
                 {
                     await listener.SendAsync(new byte[] { (byte)'A' }, 1, console);
-                    heartbeat.Restart();
+                    await Task.Delay(50);
                 }
+            });
+            var packets = new List<TelemetryPacket>();
+            while (packets.Count == 0 || packets[^1].CurrentLap < lap)
+            {
                 var received = await listener.ReceiveAsync(timeout.Token);
                 Assert.True(decryptor.TryDecrypt(received.Buffer, out var plain));
                 packets.Add(new TelemetryPacket(plain));
             }
+            quiet.Cancel();
+            await heartbeats;
             return packets;
         }
 
         await ReceiveUntilLap(2);
         await Task.Delay(600);
-        while (listener.Available > 0) listener.Receive(ref console);
+        IPEndPoint? from = null;
+        while (listener.Available > 0) listener.Receive(ref from);
         var afterGap = await ReceiveUntilLap(3);
         stop.Cancel();
         await simulation;

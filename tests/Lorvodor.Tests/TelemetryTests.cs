@@ -70,6 +70,8 @@ public sealed class SimulatorTests
         var simulator = new Gt7Simulator(new Gt7SimulatorOptions { HeartbeatPort = heartbeatPort, Driving = true, TimeScale = 25 });
         var simulation = simulator.RunAsync(stop.Token);
         using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        // Room for a whole lap: a simulator that stalls catches up in one burst, and a small buffer drops its corners.
+        listener.Client.ReceiveBufferSize = 1 << 22;
         await listener.SendAsync(new byte[] { (byte)'A' }, 1, new IPEndPoint(IPAddress.Loopback, heartbeatPort));
 
         var decryptor = new TelemetryDecryptor();

@@ -143,7 +143,7 @@ public sealed class SimulatorTests
         stop.Cancel();
         await simulation;
 
-        Assert.All(afterGap.Where(p => p.CurrentLap == 2), p => Assert.True(p.CurrentLapTimeMsRaw >= 0, $"lap time {p.CurrentLapTimeMsRaw}"));
+        Assert.All(afterGap, p => Assert.True(p.CurrentLapTimeMsRaw >= 0, $"lap time {p.CurrentLapTimeMsRaw}"));
         Assert.InRange(afterGap[^1].LastLapTimeMs ?? 0, 60000, 62000);
     }
 }

@@ -117,7 +117,7 @@ public sealed class Gt7Simulator(Gt7SimulatorOptions options)
 						BestLapTimeMs = bestLapMs,
 						Throttle = 0.8f,
 						CarCode = options.CarCode,
-						CurrentLapTimeMs = (int)((tick - lapStartTick) * 1000.0 / TicksPerSecond),
+						CurrentLapTimeMs = (int)((tick + 1 - lapStartTick) * 1000.0 / TicksPerSecond),
 						SteeringAngleDeg = 5f,
 					};
 

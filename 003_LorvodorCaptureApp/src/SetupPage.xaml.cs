@@ -69,8 +69,10 @@ public partial class SetupPage : ContentPage
         StepBar1.Color = Format.Token("AxColorAccent");
         StepBar2.Color = Format.Token(step == 2 ? "AxColorAccent" : "AxColorSurface2");
         SkipButton.Text = step == 2 ? "Saltar" : _linkOnly ? "Cancelar" : "Usar sin cuenta";
-        // Each entry to step 2 restarts polling from a fresh four-second delay.
+        // Each entry to step 2 restarts polling from a fresh four-second delay; step 1 stops it,
+        // so no search starts behind the code.
         if (step == 2) StartPlayStationStep();
+        else _psTimer?.Stop();
     }
 
     // ----- Step 1: link (mirrors Welcome.xaml.cs) -----

@@ -46,6 +46,12 @@ public sealed class TestDispatcher : IDispatcher, IDispatcherProvider
         lock (_timers) _timers.Clear();
     }
 
+    /// <summary>Whether a page's timer is running, polling at its next tick.</summary>
+    public bool Polling
+    {
+        get { lock (_timers) return _timers.Any(t => t.IsRunning); }
+    }
+
     /// <summary>Runs what was dispatched, then one tick of every running timer.</summary>
     public void Pump(bool ticks = true)
     {

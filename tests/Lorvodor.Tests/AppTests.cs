@@ -142,5 +142,33 @@ public sealed class SetupPageTests
         }
     }
 
+    // Back from the PlayStation step, unlinked, shows a new code and stops polling the PlayStation,
+    // whose search would otherwise start in the background on the code step.
+    [Fact]
+    public async Task BackFromThePlayStationStepStopsItsPolling()
+    {
+        await using var cloud = await StandIn.StartAsync();
+        using var folder = new TempFolder();
+        await using var host = folder.Host(cloud.Url);
+        var app = new TestApp(host);
+        var page = TestApp.Show(new SetupPage(host, app.Navigator, linkOnly: false));
+        try
+        {
+            ((Button)page.FindByName("SkipButton")).SendClicked();
+            Assert.True(((VisualElement)page.FindByName("PsStep")).IsVisible);
+            Assert.True(app.Dispatcher.Polling);
+
+            Assert.True(page.SendBackButtonPressed());
+            Assert.True(((VisualElement)page.FindByName("LinkStep")).IsVisible);
+            Assert.False(app.Dispatcher.Polling);
+            await TestApp.Until(() => ((Button)page.FindByName("OpenWebButton")).IsVisible);
+            Assert.Matches("^[A-Z0-9]{4}-[A-Z0-9]{4}$", Named(page, "CodeLabel").Text);
+        }
+        finally
+        {
+            page.SendDisappearing();
+        }
+    }
+
     private static Label Named(Page page, string name) => (Label)page.FindByName(name);
 }

@@ -45,13 +45,18 @@ public partial class SetupPage : ContentPage
     // The navigator doesn't recreate this page when a save flow pops back onto it, so
     // Appearing alone can't be trusted to re-link. Re-link whenever step 1 is the visible
     // step — all there is then is a spinner, retry appears after failure, and retiring
-    // the old link keeps the code from pointing at something we're not waiting on.
+    // the old link keeps the code from pointing at something we're not waiting on. On step 2
+    // the polling that OnDisappearing stopped starts again.
     protected override void OnAppearing()
     {
         base.OnAppearing();
         if (LinkStep.IsVisible)
         {
             _ = LinkAsync();
+        }
+        else
+        {
+            _psTimer?.Start();
         }
     }
 

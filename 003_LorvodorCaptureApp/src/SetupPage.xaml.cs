@@ -137,6 +137,8 @@ public partial class SetupPage : ContentPage
         }
         catch (Exception e) when (e is HttpRequestException or ApexApiException or TaskCanceledException)
         {
+            // A superseded call leaves the newer attempt's screen alone.
+            if (cts.IsCancellationRequested) return;
             ShowLinkError("No se pudo contactar a Lorvodor. Revisa tu conexión a internet e inténtalo de nuevo.");
             return;
         }

@@ -187,17 +187,19 @@ public partial class SettingsPage : ContentPage
         SetBusy(true, "Buscando la PlayStation en tu red… tarda unos segundos.");
 
         var result = await _host.Capture.DiscoverAndConnectAsync();
+        var ok = false;
         if (result.Ip is { } found)
         {
             SetBusy(true, $"Encontrada en {found}. Esperando los datos de GT7…");
-            await WaitForDataAsync();
+            ok = await WaitForDataAsync();
         }
 
-        // The choice of message depends only on whether discovery returned an IP, not on whether
-        // data arrived during the wait.
+        // A found IP is only called connected once data arrived during the wait.
         SetBusy(false, result.Ip is null
             ? DiscoveryText.NotFound(result.Outcome)
-            : $"Encontrada y conectada en {result.Ip}.");
+            : ok
+                ? $"Encontrada y conectada en {result.Ip}."
+                : $"No llegan datos de {result.Ip}. Revisa que la PlayStation esté encendida, con GT7 abierto y en la misma red Wi-Fi.");
         Refresh();
     }
 

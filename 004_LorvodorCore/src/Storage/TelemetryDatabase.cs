@@ -1230,8 +1230,8 @@ FROM frames WHERE lap_id = $lapId ORDER BY packet_id, rowid
         var candidates = new List<RankingCandidateRecord>();
         foreach (var session in GetSessions(userId: null).Where(s => s.TrackId == trackId && s.CarCode == carCode))
         {
-            // Sessions whose owner is not in the users table are skipped.
-            if (!usernames.TryGetValue(session.UserId!.Value, out var username)) continue;
+            // Sessions without an owner, or whose owner is not in the users table, are skipped.
+            if (session.UserId is not { } userId || !usernames.TryGetValue(userId, out var username)) continue;
 
             // Ranking uses the sector summary's best lap, not the BestLapMs column from
             // GetSessions.
@@ -1241,7 +1241,7 @@ FROM frames WHERE lap_id = $lapId ORDER BY packet_id, rowid
 
             candidates.Add(new RankingCandidateRecord
             {
-                UserId = session.UserId.Value,
+                UserId = userId,
                 Username = username,
                 BestLapMs = best,
                 StartedAt = session.StartedAt

@@ -428,6 +428,7 @@ public sealed class CaptureHost : IAsyncDisposable
             // that is something SQLite hands over rather than anything a draw pays for.
             _db.GetLaps(session.Id),
             _uploadState.GetDoneLaps(),
+            _uploadState.GetDoneLaps(rejectedOnly: true),
             IsLinked,
             isActive,
             // The recorder's live (dirty) name wins while recording — the same one GetSessions()

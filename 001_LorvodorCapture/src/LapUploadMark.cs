@@ -13,4 +13,7 @@ public enum LapUploadMark
 
     /// <summary>Terminal success — telemetry is durably on the server.</summary>
     Done = 2,
+
+    /// <summary>Terminal failure — the server refused the lap, and it is not retried.</summary>
+    Rejected = 3,
 }

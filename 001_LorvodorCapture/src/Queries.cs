@@ -30,7 +30,7 @@ public sealed record SessionSummary(
     /// <summary>A local session and the laps on disk.</summary>
     public static SessionSummary Build(
             SessionRecord session, IEnumerable<LapRecord> laps,
-            IReadOnlySet<long> doneLapIds, bool linked, bool isLive, string trackName, string carName,
+            IReadOnlySet<long> doneLapIds, IReadOnlySet<long> rejectedLapIds, bool linked, bool isLive, string trackName, string carName,
             string? gameMode, string? tyreCompound)
     {
         // Laps with no time, or with zero or negative time, are dropped from the list entirely.
@@ -47,7 +47,8 @@ public sealed record SessionSummary(
             l => new LapSummary(
                 l.Id, l.LapNumber, l.LapTimeMs!.Value,
                 l.Id == bestId, l.LapTimeMs!.Value - best,
-                !linked ? LapUploadMark.NotLinked : doneLapIds.Contains(l.Id) ? LapUploadMark.Done : LapUploadMark.Pending)).ToList();
+                !linked ? LapUploadMark.NotLinked : rejectedLapIds.Contains(l.Id) ? LapUploadMark.Rejected
+                    : doneLapIds.Contains(l.Id) ? LapUploadMark.Done : LapUploadMark.Pending)).ToList();
 
         // The setup form's choice wins over what was stored with the session.
         return new SessionSummary(session.Id, isLive, session.StartedAt, session.Name, trackName, carName, summaries,
@@ -134,11 +135,15 @@ public sealed class UploadStateStore
         Execute("UPDATE cloud_sessions SET closed_at = $at WHERE session_id = $id",
             ("$id", sessionId), ("$at", at.ToString("O")));
 
-    public HashSet<long> GetDoneLaps()
+    /// <summary>
+    /// The laps the uploader is done with, uploaded or refused; with <paramref name="rejectedOnly"/>,
+    /// only the refused ones.
+    /// </summary>
+    public HashSet<long> GetDoneLaps(bool rejectedOnly = false)
     {
         using SqliteConnection c = Open();
         using SqliteCommand cmd = c.CreateCommand();
-        cmd.CommandText = "SELECT lap_id FROM cloud_laps";
+        cmd.CommandText = "SELECT lap_id FROM cloud_laps" + (rejectedOnly ? " WHERE rejected_reason IS NOT NULL" : "");
         using SqliteDataReader r = cmd.ExecuteReader();
         HashSet<long> ids = [];
         while (r.Read()) ids.Add(r.GetInt64(0));

@@ -172,6 +172,7 @@ public partial class MainPage : ContentPage
         {
             LapUploadMark.Done => (IconKind.Check, "AxColorGood", "Ya está en la web"),
             LapUploadMark.Pending => (IconKind.Upload, "AxColorAccent", "Esperando para subir"),
+            LapUploadMark.Rejected => (IconKind.Info, "AxColorBad", "La web rechazó esta vuelta"),
             _ => (IconKind.None, "AxColorText3", "Vincula la app para subirla"),
         };
 

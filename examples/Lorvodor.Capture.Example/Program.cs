@@ -52,7 +52,7 @@ using (var web = new HttpClient())
     (await web.GetAsync(new Uri(server, "?vincular=" + link.Code), stop.Token)).EnsureSuccessStatusCode();
 Console.WriteLine($"Linked: {await host.FinishLinkAsync(link, stop.Token)}");
 
-while (host.GetSessionSummary() is not { } uploaded || uploaded.Laps.Any(l => l.Upload != LapUploadMark.Done))
+while (host.GetSessionSummary() is not { } uploaded || uploaded.Laps.Any(l => l.Upload == LapUploadMark.Pending))
     await Task.Delay(250, stop.Token);
 var upload = host.Uploader!.Status;
 Console.WriteLine($"Upload: {upload.State}, {upload.PendingLaps} laps pending, last at {upload.LastUploadAt:HH:mm:ss}");

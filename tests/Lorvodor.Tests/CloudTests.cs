@@ -140,7 +140,8 @@ public sealed class CloudTests
 
         Assert.Equal(1, cloud.Count("PUT /api/ingest/sessions/*/laps/1"));
         Assert.Equal(1, cloud.Count("PUT /api/ingest/sessions/*/laps/2"));
-        Assert.All(host.GetSessionSummary()!.Laps, l => Assert.Equal(LapUploadMark.Done, l.Upload));
+        // The refused lap 1 is listed last, as refused rather than uploaded.
+        Assert.Equal([LapUploadMark.Done, LapUploadMark.Rejected], host.GetSessionSummary()!.Laps.Select(l => l.Upload));
     }
 
     [Fact]

@@ -62,9 +62,11 @@ public sealed class DeviceLinkClient
                         return body.DeviceToken;
                 }
             }
-            catch (HttpRequestException)
+            catch (Exception e) when (e is HttpRequestException
+                                      || e is TaskCanceledException && !ct.IsCancellationRequested)
             {
-                // Red caída: seguir preguntando hasta ExpiresAt, sin inundar el servidor.
+                // Red caída, o tan lenta que el HttpClient agotó su tiempo: seguir preguntando
+                // hasta ExpiresAt, sin inundar el servidor.
             }
             // The fixed delay also follows a network failure, keeping the poll rate steady;
             // cancelling ct ends the wait by throwing.

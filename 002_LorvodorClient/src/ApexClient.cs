@@ -121,6 +121,8 @@ public sealed class HttpApexClient : IApexClient
                 // into an ApexApiException carrying the status and body.
                 if ((int)response.StatusCode < 500 || attempt >= _maxAttempts)
                     return response;   // ReadAsync convierte el 4xx en excepción
+                // The 5xx that is retried is released here, with its connection.
+                response.Dispose();
             }
             catch (HttpRequestException) when (attempt < _maxAttempts)
             {

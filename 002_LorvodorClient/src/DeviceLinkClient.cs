@@ -47,13 +47,13 @@ public sealed class DeviceLinkClient
         {
             try
             {
-                var res = await _http.PostAsJsonAsync("api/devices/link/poll",
+                using var res = await _http.PostAsJsonAsync("api/devices/link/poll",
                     new LinkPollRequest(start.Code, start.PollSecret), Json, ct);
                 // 410 ends the wait at once since the code can never link again.
                 if (res.StatusCode == HttpStatusCode.Gone)
                     return null;   // el código ya no sirve
-                // Any other status, including 429 or 5xx, and any status other than linked just
-                // waits for the next poll.
+                // Any other status, including 429 or 5xx, and any status other than linked is
+                // released with its connection and just waits for the next poll.
                 if (res.IsSuccessStatusCode)
                 {
                     var body = (await res.Content.ReadFromJsonAsync<LinkPollResponse>(

@@ -1,1 +1,0 @@
-#nullable enable

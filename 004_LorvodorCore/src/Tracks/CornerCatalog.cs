@@ -47,16 +47,16 @@ namespace Lorvodor.Core.Tracks
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 var f = line.Split(',', 5);
                 var courseId = int.Parse(f[0], CultureInfo.InvariantCulture);
-                var number = f[2].Trim();
-                var name = f[3].Trim();
-                var dir = f.Length > 4 ? f[4].Trim() : "";
+                var direction = f[2].Trim();
+                var at = f[3].Trim();
+                var name = f.Length > 4 ? f[4].Trim() : "";
                 if (!lists.TryGetValue(courseId, out var list))
                     lists[courseId] = list = new List<TrackCorner>();
                 list.Add(new TrackCorner(
                     f[1].Trim(),
-                    dir.Length == 0 ? null! : dir,
-                    number.Length == 0 ? null! : number,
-                    name.Length == 0 ? null : double.Parse(name, CultureInfo.InvariantCulture)));
+                    name.Length == 0 ? null! : name,
+                    direction.Length == 0 ? null! : direction,
+                    at.Length == 0 ? null : double.Parse(at, CultureInfo.InvariantCulture)));
             }
 
             return new CornerCatalog(lists.ToDictionary(kv => kv.Key, kv => (IReadOnlyList<TrackCorner>)kv.Value));

@@ -48,7 +48,7 @@ public static class WheelSlip
         IReadOnlyList<FrameRecord> frames, IReadOnlyList<FrameExtraData?> extras)
     {
         // Per-wheel lap median of the surface/car speed ratio: the baseline slip is measured against.
-        var radii = new double[4];
+        var medians = new double[4];
         // Each wheel needs at least 100 frames with data at or above MinSpeedMs. If any one wheel
         // falls short, the whole lap returns null rather than a partial result.
         for (var w = 0; w < 4; w++)
@@ -58,10 +58,9 @@ public static class WheelSlip
                 if (SlipAt(i, w) is { } s) vals.Add(s);
             if (vals.Count < 100) return null;   // thin/no data (aged lap): no slip shading
             vals.Sort();
-            // With an even count this takes the upper of the two middle values. The slot holds the
-            // wheel's median ratio, not a tyre radius, so a wheel that always reads a bit fast or
-            // slow is normalised to 0.
-            radii[w] = vals[vals.Count / 2];
+            // With an even count this takes the upper of the two middle values. A wheel that always
+            // reads a bit fast or slow is normalised to 0.
+            medians[w] = vals[vals.Count / 2];
         }
 
         var events = new List<SlipEvent>();
@@ -82,7 +81,7 @@ public static class WheelSlip
             {
                 // Example: median 1.05 and a ratio of 0.70 this frame give 0.70 / 1.05 - 1 ≈
                 // -0.33, which is below LockupSlip.
-                if (SlipAt(i, w) is { } s) slip[w] = s / radii[w] - 1;
+                if (SlipAt(i, w) is { } s) slip[w] = s / medians[w] - 1;
                 else valid = false;
             }
             if (valid)

@@ -367,8 +367,8 @@ public sealed class SessionRecorder
             return;
         }
 
-        // Asks for up to 3 candidates above 0.02; the best candidate is remembered for status even
-        // when it isn't pinned.
+        // Asks for up to 3 candidates within 2% of the best one; the best candidate is remembered
+        // for status even when it isn't pinned.
         var matches = _trackDetector.FindMatches(crossingStart, crossingEnd, (_bboxMinX, _bboxMinZ, _bboxMaxX, _bboxMaxZ), 3, 0.02);
 
         if (matches.Count > 0)
@@ -378,7 +378,7 @@ public sealed class SessionRecorder
         }
 
         // Pin the track only when exactly one layout matches and its IoU over 0.96 shows it essentially covers the driven bounding box.
-        if (matches.Count == 1 && matches[0].IoU > 0.96)
+        if (matches.Count == 1 && matches[0].IoU > TrackDetector.ConfidentMatchIoU)
         {
             var trackId = matches[0].TrackId;
             var session = _session!; // non-null here: only called on a lap change within a game session

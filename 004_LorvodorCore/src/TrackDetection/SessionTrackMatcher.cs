@@ -48,18 +48,18 @@ public static class SessionTrackMatcher
             }
 
             // The end of one lap and the start of the next bracket the start/finish crossing.
-            var start = prev.Points[^1];
-            var best = next.Points[0];
+            var prevEnd = prev.Points[^1];
+            var nextStart = next.Points[0];
             var matches = detector.FindMatches(
-                new Vector3((float)start.X, 0f, (float)start.Z),
-                new Vector3((float)best.X, 0f, (float)best.Z),
+                new Vector3((float)prevEnd.X, 0f, (float)prevEnd.Z),
+                new Vector3((float)nextStart.X, 0f, (float)nextStart.Z),
                 overall,
                 3,
                 0.02);
 
             // Zero or several matches count as ambiguous. The IoU must be strictly greater than
             // 0.96, so exactly 0.96 fails.
-            if (matches.Count != 1 || matches[0].IoU <= 0.96)
+            if (matches.Count != 1 || matches[0].IoU <= TrackDetector.ConfidentMatchIoU)
             {
                 continue;
             }

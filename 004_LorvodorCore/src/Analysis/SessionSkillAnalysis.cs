@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.Text.Json;
+using Lorvodor.Core.Recording;
 using Lorvodor.Core.Storage;
+using Lorvodor.Core.Telemetry;
 using Lorvodor.Core.Tracks;
 
 namespace Lorvodor.Core.Analysis;
@@ -31,21 +33,21 @@ public static class SessionSkillAnalysis
     public const int EqualSegments = 10;
 
     /// <remarks>Flag de control de tracción activo.</remarks>
-    private const int FlagTcsActive = 0x800;
+    private const int FlagTcsActive = (int)SimulatorFlags.TcsActive;
 
-    /// <summary>⚑ La pérdida típica mínima de un tramo, en ms, para dar un consejo.</summary>
+    /// <summary>La pérdida típica mínima de un tramo, en ms, para dar un consejo.</summary>
     public const int AdviceMinLossMs = 50;
-    /// <summary>⚑ La parte de las vueltas con un bloqueo en el tramo que lo señala como causa.</summary>
+    /// <summary>La parte de las vueltas con un bloqueo en el tramo que lo señala como causa.</summary>
     public const double LockupShare = 0.3;
-    /// <summary>⚑ Una frenada se presenta como temprana si frena ≥15 m antes que la vuelta de referencia.</summary>
+    /// <summary>Una frenada se presenta como temprana si frena ≥15 m antes que la vuelta de referencia.</summary>
     public const double EarlyBrakeM = 15;
-    /// <summary>⚑ Una curva se presenta como lenta si pasa ≥5 km/h por debajo de la vuelta de referencia.</summary>
+    /// <summary>Una curva se presenta como lenta si pasa ≥5 km/h por debajo de la vuelta de referencia.</summary>
     public const double SlowCornerKmh = 5;
-    /// <summary>⚑ Un pisado a fondo se presenta como tardío si llega ≥20 m después que en la vuelta de referencia.</summary>
+    /// <summary>Un pisado a fondo se presenta como tardío si llega ≥20 m después que en la vuelta de referencia.</summary>
     public const double LateThrottleM = 20;
-    /// <summary>⚑ La parte de las vueltas con patinazo o control de tracción a la salida que lo señala como causa.</summary>
+    /// <summary>La parte de las vueltas con patinazo o control de tracción a la salida que lo señala como causa.</summary>
     public const double WheelspinShare = 0.3;
-    /// <summary>⚑ El rango de puntos de frenada a partir del cual la frenada se presenta como irregular.</summary>
+    /// <summary>El rango de puntos de frenada a partir del cual la frenada se presenta como irregular.</summary>
     public const double IrregularBrakeRangeM = 20;
 
     private static readonly JsonSerializerOptions ExtraJsonOptions = new(JsonSerializerDefaults.Web);
@@ -86,7 +88,7 @@ public static class SessionSkillAnalysis
         corners = corners.Where(c => c.At is not null).ToList();   // sin posición no hay desglose posible
         var timed = laps
             // Sin al menos dos frames, o en la vuelta de salida lanzada, no hay tramos comparables.
-            .Where(l => l.Frames.Count >= 2 && !Lorvodor.Core.Recording.RollingStartLap.Is(l.GameLapNumber, l.Frames))
+            .Where(l => l.Frames.Count >= 2 && !RollingStartLap.Is(l.GameLapNumber, l.Frames))
             .Select(l => new PreparedLap(l))
             .ToList();
         // This median covers every timed lap, slow ones included, so a few very slow laps raise
@@ -98,15 +100,13 @@ public static class SessionSkillAnalysis
 
         var segments = SegmentBounds(corners);
         var lapSegments = timed.Select(l => l.SegmentTimes(segments.Select(s => (s.From, s.To)).ToList())).ToList();
-        var best = segments.Select((_, k) => lapSegments
-            .Select((l, j) => new { Lap = timed[j], Ms = l[k] }).Where(x => x.Ms is not null).Select(x => x.Ms).Min())
-            .ToList();
+        var best = segments.Select((_, k) => lapSegments.Select(l => l[k]).Min()).ToList();
         var skillSegments = segments.Select((s, k) =>
         {
             var b = best[k];
             return new SkillSegment(k, s.Label, s.From, s.To,
                 b,
-                b is null ? null : Median(timed.Select((l, j) => new { Lap = l, Ms = lapSegments[j][k] }).Where(x => x.Ms is int).Select(x => x.Ms!.Value - b.Value)));
+                b is null ? null : Median(lapSegments.Select(l => l[k]).OfType<int>().Select(ms => ms - b.Value)));
         }).ToList();
 
         var countedMedian = Median(counted.Select(l => l.Input.LapTimeMs));
@@ -114,20 +114,20 @@ public static class SessionSkillAnalysis
             ? Median(counted.Select(l => Math.Abs(l.Input.LapTimeMs - countedMedian!.Value))) : (int?)null;
         // The sum of best segments is only used when every segment has a best time and at least
         // one lap counts. A single segment with no time anywhere leaves it null.
-        var deficit = best.All(b => b is not null) && counted.Count > 0 ? best.Sum(b => b!.Value) : (int?)null;
+        var sumOfBestSegments = best.All(b => b is not null) && counted.Count > 0 ? best.Sum(b => b!.Value) : (int?)null;
         // The session's sector ideal wins when present. The sum of best segments is used only as a
         // fallback.
-        var idealLap = sectorIdealLapMs ?? deficit;
+        var idealLap = sectorIdealLapMs ?? sumOfBestSegments;
 
-        var brakingTimed = timed.Count >= MinLapsForRates;
+        var enoughForRates = timed.Count >= MinLapsForRates;
         // Event totals and rates stay null below three timed laps, so a short session shows
         // nothing rather than a noisy rate.
-        var offTracks = brakingTimed ? timed.Sum(l => l.Input.OffTrackEvents ?? 0) : (int?)null;
+        var offTracks = enoughForRates ? timed.Sum(l => l.Input.OffTrackEvents ?? 0) : (int?)null;
         var slips = timed.Select(l => l.SlipEvents()).ToList();
         // A single lap without slip data makes both lockup and wheelspin totals null, so the
         // totals never mix laps with and without data.
-        var lockups = brakingTimed && slips.All(s => s is not null) ? slips.Sum(s => s!.Count(e => e.Lockup)) : (int?)null;
-        var wheelspins = brakingTimed && slips.All(s => s is not null) ? slips.Sum(s => s!.Count(e => !e.Lockup)) : (int?)null;
+        var lockups = enoughForRates && slips.All(s => s is not null) ? slips.Sum(s => s!.Count(e => e.Lockup)) : (int?)null;
+        var wheelspins = enoughForRates && slips.All(s => s is not null) ? slips.Sum(s => s!.Count(e => !e.Lockup)) : (int?)null;
 
         var tcsTicks = 0;
         var sampled = 0;
@@ -140,7 +140,7 @@ public static class SessionSkillAnalysis
                 }
         // This is the share of frames with flags that had traction control active, not a share of
         // laps. For example, 45 of 600 sampled frames gives 7.5.
-        var tcsPct = brakingTimed && sampled > 0 ? Math.Round(tcsTicks * 100.0 / sampled, 1) : (double?)null;
+        var tcsPct = enoughForRates && sampled > 0 ? Math.Round(tcsTicks * 100.0 / sampled, 1) : (double?)null;
 
         return new SessionSkillReport(Version,
             LapsTimed: timed.Count, LapsCounted: counted.Count,
@@ -195,19 +195,19 @@ public static class SessionSkillAnalysis
         IReadOnlyList<(PreparedLap Lap, IReadOnlyList<int?> Segs)> laps,
         IReadOnlyList<TrackCorner> corners, IReadOnlyList<SkillSegment> segments)
     {
-        var per = laps.Select(l =>
+        var lapInputs = laps.Select(l =>
         {
-            var ci = new CornerLapInputs[corners.Count];
+            var inputs = new CornerLapInputs[corners.Count];
             int? prev = null;
             for (var k = 0; k < corners.Count; k++)
             {
                 // Each corner's search starts from the previous corner's full-throttle index, so
                 // corners must be visited in order and inputs from one corner are not read again
                 // for the next.
-                ci[k] = CornerInputs.For(l.Lap.Input.Frames, corners, k, prev);
-                prev = ci[k].FullThrottleIndex;
+                inputs[k] = CornerInputs.For(l.Lap.Input.Frames, corners, k, prev);
+                prev = inputs[k].FullThrottleIndex;
             }
-            return ci;
+            return inputs;
         }).ToList();
         var slips = laps.Select(l => l.Lap.SlipEvents()).ToList();
         var advice = new List<SkillAdvice>();
@@ -216,9 +216,9 @@ public static class SessionSkillAnalysis
             var k = s.Index;
             // The reference is the counted lap with the fastest time in this segment. Every cause
             // below is measured against that lap.
-            var i = per.Select((_, j) => j).Where(j => laps[j].Segs[k] is not null)
+            var fastest = Enumerable.Range(0, laps.Count).Where(j => laps[j].Segs[k] is not null)
                    .OrderBy(j => laps[j].Segs[k]).First();
-            var here = per.Select(p => p[k]).ToList();
+            var here = lapInputs.Select(p => p[k]).ToList();
 
             // Shares are over the counted laps passed in. Advice is only built with at least three
             // of them, so the divisor is never zero.
@@ -232,7 +232,7 @@ public static class SessionSkillAnalysis
                 var lap = laps[j].Lap;
                 // The exit window runs from the corner's apex to the frame at the segment's end.
                 // Wheelspin or any frame with traction control active inside it marks the lap.
-                var exitEnd = SessionSkillAnalysis.IndexAtDistance(lap.Input.Frames, lap.DistanceAt(s.To));
+                var exitEnd = IndexAtDistance(lap.Input.Frames, lap.DistanceAt(s.To));
                 if (slips[j] is { } sj && sj.Any(e => !e.Lockup && e.Peak >= here[j].ApexIndex && e.Peak <= exitEnd)) return true;
                 for (var c = here[j].ApexIndex; c <= exitEnd; c++)
                     if (lap.Extras[c]?.Flags is { } f && (f & FlagTcsActive) != 0) return true;
@@ -247,9 +247,9 @@ public static class SessionSkillAnalysis
             // The causes are tried in this order and the first match wins. A segment with frequent
             // lockups is never reported as an early brake, for instance.
             if (lockupShare >= LockupShare) cause = ("lockup", Math.Round(lockupShare * 100));
-            else if (brakeMeters - here[i].BrakeMetersBefore >= EarlyBrakeM) cause = ("early-brake", Math.Round(brakeMeters!.Value - here[i].BrakeMetersBefore!.Value));
-            else if (minSpeed is not null && here[i].MinSpeedKmh - minSpeed >= SlowCornerKmh) cause = ("slow-corner", Math.Round(here[i].MinSpeedKmh - minSpeed.Value));
-            else if (fullMeters is not null && fullMeters - here[i].FullThrottleMetersAfter >= LateThrottleM) cause = ("late-throttle", Math.Round(fullMeters.Value - here[i].FullThrottleMetersAfter!.Value));
+            else if (brakeMeters - here[fastest].BrakeMetersBefore >= EarlyBrakeM) cause = ("early-brake", Math.Round(brakeMeters!.Value - here[fastest].BrakeMetersBefore!.Value));
+            else if (minSpeed is not null && here[fastest].MinSpeedKmh - minSpeed >= SlowCornerKmh) cause = ("slow-corner", Math.Round(here[fastest].MinSpeedKmh - minSpeed.Value));
+            else if (fullMeters is not null && fullMeters - here[fastest].FullThrottleMetersAfter >= LateThrottleM) cause = ("late-throttle", Math.Round(fullMeters.Value - here[fastest].FullThrottleMetersAfter!.Value));
             else if (wheelspinShare >= WheelspinShare) cause = ("wheelspin", Math.Round(wheelspinShare * 100));
             else if (brakes.Count >= 3 && brakes.Max() - brakes.Min() > IrregularBrakeRangeM) cause = ("irregular-braking", Math.Round(brakes.Max() - brakes.Min()));
             else cause = ("loss", null);
@@ -285,7 +285,7 @@ public static class SessionSkillAnalysis
     private static double? BrakeSpread(IReadOnlyList<PreparedLap> laps, IReadOnlyList<TrackCorner> corners)
     {
         if (corners.Count == 0) return null;
-        var per = corners.Select(_ => new List<double>()).ToList();
+        var brakePoints = corners.Select(_ => new List<double>()).ToList();
         foreach (var l in laps)
         {
             int? prevExitEnd = null;
@@ -295,12 +295,12 @@ public static class SessionSkillAnalysis
                 // Advise, so brake points agree between the two.
                 var c = CornerInputs.For(l.Input.Frames, corners, i, prevExitEnd);
                 prevExitEnd = c.FullThrottleIndex;
-                if (c.BrakeMetersBefore is { } m) per[i].Add(m);
+                if (c.BrakeMetersBefore is { } m) brakePoints[i].Add(m);
             }
         }
         // This is the population standard deviation, dividing by the count. Only corners with five
         // or more brake points take part.
-        var spreads = per.Where(points => points.Count >= 5)
+        var spreads = brakePoints.Where(points => points.Count >= 5)
             .Select(points => { var mean = points.Average(); return Math.Sqrt(points.Sum(p => (p - mean) * (p - mean)) / points.Count); })
             .OrderBy(s => s).ToList();
         return spreads.Count == 0 ? null : Math.Round(MedianOf(spreads), 1);

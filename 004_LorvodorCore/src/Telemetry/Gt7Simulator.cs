@@ -185,7 +185,7 @@ public sealed class SimulatedDriver
 	private readonly double _top;
 	private readonly float[] _tyres;
 	private float _fuel;
-	private double _lastLap;
+	private double _lastFraction;
 
 	/// <param name="baseSpeedMs">Base speed in m/s; the top speed on the straights is 1.6 times this.</param>
 	public SimulatedDriver(double baseSpeedMs)
@@ -193,7 +193,7 @@ public sealed class SimulatedDriver
 		_top = baseSpeedMs * 1.6;
 		_tyres = [70, 70, 66, 66];
 		_fuel = 60;
-		_lastLap = -1;
+		_lastFraction = -1;
 	}
 
 	public DriverState Step(double lapFraction)
@@ -243,9 +243,9 @@ public sealed class SimulatedDriver
 
 		// A lap costs fuel in proportion to how hard it was driven, and a fresh tank when the
 		// level runs low - this is a soak, not a fuel strategy test.
-		if (_lastLap >= 0)
+		if (_lastFraction >= 0)
 		{
-			var delta = lapFraction - _lastLap;
+			var delta = lapFraction - _lastFraction;
 			// Wraps across the lap boundary, e.g. going from 0.99 to 0.01 gives a delta of 0.02.
 			if (delta < 0) delta += 1;
 			_fuel = Math.Max(0, _fuel - (float)(delta * 2.4 * (0.4 + throttle) / 1.1));
@@ -253,7 +253,7 @@ public sealed class SimulatedDriver
 			if (_fuel < 5) _fuel = 60;
 		}
 
-		_lastLap = lapFraction;
+		_lastFraction = lapFraction;
 
 		return new DriverState(speed, throttle, brake, gear, rpm, (float[])_tyres.Clone(), _fuel);
 	}

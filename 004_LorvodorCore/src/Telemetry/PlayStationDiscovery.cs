@@ -169,7 +169,7 @@ public static class PlayStationDiscovery
         // The preferred address goes into the seen set first, so the sweep below never adds it a
         // second time.
         if (preferred is not null && seen.Add(ToUInt32(preferred)))
-            ordered.Add(preferred!);
+            ordered.Add(preferred);
 
         // Every address of this machine is left out, not only the one whose subnet is swept.
         var own = locals.Where(l => l.Address.AddressFamily == AddressFamily.InterNetwork)

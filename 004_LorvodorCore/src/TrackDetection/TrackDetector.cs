@@ -26,7 +26,7 @@ public sealed class TrackDetector
 	{
 		// Duplicates are removed only here. Tracks added later through the methods below are not
 		// merged, so FindMatches keeps only the best IoU for each track id.
-		this._knownTracks = Deduplicate(knownTracks);
+		_knownTracks = Deduplicate(knownTracks);
 	}
 
 	public static TrackDetector CreateWithEmbeddedData() =>

@@ -1,3 +1,4 @@
+using Lorvodor.Core.Analysis;
 using Lorvodor.Core.Recording;
 using Lorvodor.Core.Telemetry;
 
@@ -140,7 +141,7 @@ public sealed class LiveDashboard
         // The game stops sending telemetry while paused or in the menus, while the packet
         // counter runs on. A long gap with the car still standing where it was is such a
         // pause: it is not driving time and does not count toward the lap.
-        bool paused = gap >= 30 && dx * dx + dz * dz < 1;
+        bool paused = gap >= GamePauses.MinTicks && dx * dx + dz * dz < GamePauses.MaxMoveM * GamePauses.MaxMoveM;
 
         // A gap of zero or less, a repeated or out-of-order packet, adds no time, though its
         // movement still adds distance.

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Lorvodor.Client;
 
 /// <summary>
-/// Response from POST /api/laps.
+/// Response from PUT api/ingest/sessions/{id}/laps/{sequence}.
 /// Created = false means the server recognized the lap by fingerprint and reclaimed it.
 /// </summary>
 public sealed record UploadLapResponse(
@@ -13,7 +13,7 @@ public sealed record UploadLapResponse(
 );
 
 /// <summary>
-/// Body for POST /api/sessions/{id}/close. TrackId is optional and defaults to null.
+/// Body for POST api/ingest/sessions/{id}/close. TrackId is optional and defaults to null.
 /// </summary>
 public sealed record CloseSessionRequest(
     DateTimeOffset EndedAt,
@@ -21,7 +21,7 @@ public sealed record CloseSessionRequest(
 );
 
 /// <summary>
-/// Payload for POST /api/admin/catalog/import. Mirrors audit output shape.
+/// Payload for POST api/ingest/catalog. Mirrors audit output shape.
 /// Each list element corresponds to a subcommand in Lorvodor.Catalog import —
 /// CLI may call this endpoint once per file to keep request sizes modest, or
 /// once with the full bundle for first-time bootstrap.

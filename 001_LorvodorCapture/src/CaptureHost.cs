@@ -86,8 +86,8 @@ public sealed class CaptureHost : IAsyncDisposable
         ApplyCloudTracks(
             LoadJson<List<CaptureFingerprintDto>>(CloudFingerprintsKey) ?? [],
             LoadJson<List<CaptureTrackNameDto>>(CloudTrackNamesKey) ?? []);
-        var logger = new SessionRecorder(_db, _trackDetector);
-        Capture = new CaptureService(_db, logger, loggers.CreateLogger<CaptureService>());
+        var recorder = new SessionRecorder(_db, _trackDetector);
+        Capture = new CaptureService(_db, recorder, loggers.CreateLogger<CaptureService>());
 
         _httpHandler = httpHandler;
         _http = NewHttpClient(options.ApiBaseUrl);
@@ -234,7 +234,7 @@ public sealed class CaptureHost : IAsyncDisposable
 
         // The token is captured once here; after a relink or unlink this method or StopCloud runs
         // again, so a stale token is never reused by a live uploader.
-        var client = new HttpApexClient(_http, () => Task.FromResult<string?>(token));
+        var client = new HttpApexClient(_http, () => Task.FromResult(token));
 
         var uploader = new CloudUploader(_db, _uploadState, client, _loggers.CreateLogger<CloudUploader>());
         uploader.StatusChanged += status =>

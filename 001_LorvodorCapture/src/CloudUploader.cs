@@ -58,7 +58,7 @@ public sealed class CloudUploader
                 await RunPassAsync(ct);
                 // Only a full pass resets the wait, so a pass that fails partway keeps backing
                 // off.
-                backoff = TimeSpan.FromSeconds(5);      // reset only after a full pass
+                backoff = TimeSpan.FromSeconds(5);
                 wait = IdlePoll;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)

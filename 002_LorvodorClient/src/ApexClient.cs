@@ -130,7 +130,7 @@ public sealed class HttpApexClient : IApexClient
             }
             // The wait doubles with the attempt number: 2, 4, 8 and 16 seconds with the default of
             // five attempts, and no wait follows the last one because it returns or throws first.
-            await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt)));   // 2,4,8,16
+            await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt)));
         }
     }
 

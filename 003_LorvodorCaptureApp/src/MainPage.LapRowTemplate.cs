@@ -9,9 +9,9 @@ public partial class MainPage : ContentPage
     private sealed partial class LapRowTemplate
     {
         /// <summary>The page whose lap list the rows are for.</summary>
-        private readonly VisualElement root;
+        private readonly VisualElement _root;
 
-        public LapRowTemplate(VisualElement root) => this.root = root;
+        public LapRowTemplate(VisualElement root) => _root = root;
 
         internal object LoadDataTemplate()
         {
@@ -83,7 +83,7 @@ public partial class MainPage : ContentPage
         /// </summary>
         private object Resource(string key)
         {
-            if (root is VisualElement page && page.Resources.TryGetValue(key, out var local))
+            if (_root is VisualElement page && page.Resources.TryGetValue(key, out var local))
                 return local;
             return Application.Current!.Resources[key];
         }

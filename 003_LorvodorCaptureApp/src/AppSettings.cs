@@ -30,7 +30,7 @@ public static class AppSettings
     /// </summary>
     public static string DataDirectory { get; } = DataFolderMigration.Adopt(
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "ValsaRix"),
+            OldDataFolder),
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Lorvodor"));
+            DataFolder));
 }

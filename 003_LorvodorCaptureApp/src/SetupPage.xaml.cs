@@ -4,7 +4,7 @@ using QRCoder;
 
 namespace Lorvodor.Capture.App;
 
-/// <summary>Welcome + setup, the same flow as the desktop Welcome and SetupPage.</summary>
+/// <summary>Welcome + setup: step 1 links the device, step 2 finds the PlayStation.</summary>
 public partial class SetupPage : ContentPage
 {
     private readonly CaptureHost _host;
@@ -80,7 +80,7 @@ public partial class SetupPage : ContentPage
         else _psTimer?.Stop();
     }
 
-    // ----- Step 1: link (mirrors Welcome.xaml.cs) -----
+    // ----- Step 1: link -----
 
     private async void OnOpenWebClicked(object? sender, EventArgs e)
     {

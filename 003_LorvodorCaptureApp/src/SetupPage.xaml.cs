@@ -128,9 +128,7 @@ public partial class SetupPage : ContentPage
         LinkError.IsVisible = false;
         RetryLinkButton.IsVisible = false;
 
-        // Client.LinkStartResponse, not Capture.LinkStartResponse — CaptureHost uses the
-        // client package's type, so the name is qualified.
-        Lorvodor.Client.LinkStartResponse start;
+        LinkStartResponse start;
         try
         {
             start = await _host.BeginLinkAsync();

@@ -204,9 +204,9 @@ public sealed class CarDrawable : IDrawable
 /// </summary>
 public sealed class PedalBarDrawable : IDrawable
 {
-    private readonly Color color;
+    private readonly Color _color;
 
-    public PedalBarDrawable(Color color) => this.color = color;
+    public PedalBarDrawable(Color color) => _color = color;
 
     /// <summary>0..1 fill height.</summary>
     public double Value { get; set; }
@@ -221,7 +221,7 @@ public sealed class PedalBarDrawable : IDrawable
         // Value is clamped, so out-of-range readings fill an empty or full bar and never overflow
         // the frame.
         var fill = rect.Height * (float)Math.Clamp(Value, 0, 1);
-        canvas.FillColor = color;
+        canvas.FillColor = _color;
         canvas.FillRectangle(rect.X, rect.Bottom - fill, rect.Width, fill);
     }
 }

@@ -1,11 +1,5 @@
-using System.Buffers;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Lorvodor.Core.Analysis;
-using Lorvodor.Core.Telemetry;
-using Microsoft.Data.Sqlite;
+
 namespace Lorvodor.Core.Storage;
 
 /// <summary>

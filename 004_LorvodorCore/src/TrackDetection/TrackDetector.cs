@@ -189,12 +189,12 @@ public sealed class TrackDetector
 		else
 			direction = "??";
 
-		var temp = -s2X * s1Y + s1X * s2Y;
+		var denom = -s2X * s1Y + s1X * s2Y;
 		// Parallel or collinear segments count as no intersection, even when they overlap.
-		if (Math.Abs(temp) < 1e-9) return (false, direction); // Parallel segments
+		if (Math.Abs(denom) < 1e-9) return (false, direction); // Parallel segments
 
-		double t1 = (-s1Y * (p0X - p2X) + s1X * (p0Y - p2Y)) / temp;
-		double t2 = (s2X * (p0Y - p2Y) - s2Y * (p0X - p2X)) / temp;
+		double t1 = (-s1Y * (p0X - p2X) + s1X * (p0Y - p2Y)) / denom;
+		double t2 = (s2X * (p0Y - p2Y) - s2Y * (p0X - p2X)) / denom;
 
 		// Touching endpoints count, because both bounds are inclusive.
 		return (t1 >= 0 && t1 <= 1 && t2 >= 0 && t2 <= 1, direction);

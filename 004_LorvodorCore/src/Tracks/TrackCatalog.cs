@@ -1,5 +1,3 @@
-#nullable enable
-
 namespace Lorvodor.Core.Tracks
 {
     using System;

@@ -68,7 +68,7 @@ public static class CornerInputs
         bool lift = false;
         if (brake is null)
         {
-            int? bridgedLift = null;
+            int? liftStart = null;
             int run = 0;
             bool bridged = false;
             for (int i = first; i <= apex; i++)
@@ -84,13 +84,13 @@ public static class CornerInputs
                     if (i > 0 && frames[i].Gear > frames[i - 1].Gear) bridged = true;
                     // Equality rather than >= records the run once when it reaches the threshold;
                     // a later qualifying run overwrites it, so the last lift before the apex wins.
-                    if (run == (bridged ? LiftShiftFrames : LiftFrames)) bridgedLift = i - run + 1;
+                    if (run == (bridged ? LiftShiftFrames : LiftFrames)) liftStart = i - run + 1;
                 }
                 else run = 0;
             }
-            if (bridgedLift is { } bridgedStart)
+            if (liftStart is { } start)
             {
-                brake = bridgedStart;
+                brake = start;
                 lift = true;
             }
         }

@@ -1,4 +1,6 @@
 using System.Linq;
+using Lorvodor.Core.Cars;
+using Lorvodor.Core.Recording;
 
 namespace Lorvodor.Capture.App;
 
@@ -20,7 +22,7 @@ public partial class MainPage : ContentPage
     private string? _mode;
 
     // null is "sin marcar"; the rest are the known compound codes.
-    private readonly List<string?> _tyreCodes = [null, .. Lorvodor.Core.Cars.TyreCompounds.Names.Keys];
+    private readonly List<string?> _tyreCodes = [null, .. TyreCompounds.Names.Keys];
 
     public MainPage(CaptureHost host, AppNavigator nav)
     {
@@ -294,7 +296,7 @@ public partial class MainPage : ContentPage
 
     private void BuildSessionForm()
     {
-        foreach (var ((name, _), i) in Lorvodor.Core.Recording.GameModes.All.Select((m, i) => (m, i)))
+        foreach (var ((name, _), i) in GameModes.All.Select((m, i) => (m, i)))
         {
             var chip = new Button { Text = name, Style = (Style)Application.Current!.Resources["Chip"] };
             // Tapping the chosen chip again clears the mode, leaving the app to infer it.
@@ -305,7 +307,7 @@ public partial class MainPage : ContentPage
         }
 
         TyrePicker.ItemsSource = _tyreCodes
-            .Select(c => c is null ? "Sin marcar" : Lorvodor.Core.Cars.TyreCompounds.Names[c])
+            .Select(c => c is null ? "Sin marcar" : TyreCompounds.Names[c])
             .ToList();
     }
 
@@ -351,7 +353,7 @@ public partial class MainPage : ContentPage
 
         ModeHint.Text = mode is null
             ? "Si no lo marcas, la app lo adivina por los autos en la parrilla: solo el tuyo es Time Trial; con rivales, Carrera."
-            : Lorvodor.Core.Recording.GameModes.All.First(m => m.Name == mode).Description;
+            : GameModes.All.First(m => m.Name == mode).Description;
     }
 
     private void OnSetupConfirmed(object? sender, EventArgs e)

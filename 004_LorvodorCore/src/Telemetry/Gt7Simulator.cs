@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Lorvodor.Core.Telemetry;
 
@@ -23,8 +25,8 @@ public sealed class Gt7Simulator(Gt7SimulatorOptions options)
 
 	public async Task RunAsync(CancellationToken ct)
 	{
-		using var socket = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Any, options.HeartbeatPort));
-		System.Net.IPEndPoint? target = null;
+		using var socket = new UdpClient(new IPEndPoint(IPAddress.Any, options.HeartbeatPort));
+		IPEndPoint? target = null;
 		var lastHeartbeat = Stopwatch.StartNew();
 
 		var listen = Task.Run(async () =>
@@ -44,7 +46,7 @@ public sealed class Gt7Simulator(Gt7SimulatorOptions options)
 					break;
 				}
 				// Transient ICMP noise is ignored, as on a real socket
-				catch (System.Net.Sockets.SocketException) { }
+				catch (SocketException) { }
 			}
 		}, ct);
 

@@ -338,7 +338,7 @@ public sealed class CaptureHost : IAsyncDisposable
         _cloudTracks = boundaries;
 
         // ToDictionary throws on a repeated track id; in the constructor that would fail startup,
-        // while during a refresh the catch below only logs it.
+        // while during a refresh RefreshCloudTracksAsync's catch only logs it.
         _trackNames = names.ToDictionary(n => n.TrackId, n => n.Name);
     }
 
